@@ -72,7 +72,7 @@ namespace aot_Installer
 
             Console.Clear();
 
-            var request = await http.GetStringAsync("https://downloads.example/install/pkg.dir");
+            var request = await http.GetStringAsync(Environment.GetEnvironmentVariable("AOT_PKG_DIR") ?? "https://downloads.example/install/pkg.dir");
 
             var files = request.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace aot_Installer.Tests
@@ -9,6 +10,17 @@ namespace aot_Installer.Tests
     // runs the built installer in a terminal under util-linux script, as a user does
     static class Installer
     {
+        // serves a folder with python's http.server on a free loopback port; returns it and its address
+        public static (Process Server, string Url) Serve(string folder)
+        {
+            var server = Process.Start(new ProcessStartInfo("python3", new[] { "-u", "-m", "http.server", "0", "--bind", "127.0.0.1", "--directory", folder })
+            {
+                RedirectStandardOutput = true
+            });
+            var port = Regex.Match(server.StandardOutput.ReadLine(), @"port (\d+)").Groups[1].Value;
+            return (server, $"http://127.0.0.1:{port}/");
+        }
+
         public static (int ExitCode, string Output) Run(string appdata, string pkgDir, params (string Prompt, string Keys)[] steps)
         {
             var dll = Path.Combine(AppContext.BaseDirectory, "aot_Installer.dll");
