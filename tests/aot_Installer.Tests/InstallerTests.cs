@@ -2,34 +2,71 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace aot_Installer.Tests
 {
+    // runs the built installer in a terminal under util-linux script, as a user does
     public class InstallerTests : IDisposable
     {
         readonly string appdata = Directory.CreateTempSubdirectory().FullName;
         readonly string served = Directory.CreateTempSubdirectory().FullName;
-        Process server;
+        string pkgDir;
+        Process server, installer;
 
         public void Dispose()
         {
             server?.Kill();
+            installer?.Kill(true);
             Directory.Delete(appdata, true);
             Directory.Delete(served, true);
         }
 
-        // serves the given files with a pkg.dir that lists the listed names; returns pkg.dir's address
-        string ServePackages(string[] listed, params string[] files)
+        // serves the files with python's http.server on a free loopback port, with a pkg.dir of the listed names
+        void Serve(string[] listed, params string[] files)
         {
-            (server, var url) = Installer.Serve(served);
-            foreach (var name in files)
-            {
-                File.WriteAllText(Path.Combine(served, name), $"contents of {name}");
-            }
+            server = Process.Start(new ProcessStartInfo("python3", new[] { "-u", "-m", "http.server", "0", "--bind", "127.0.0.1", "--directory", served }) { RedirectStandardOutput = true });
+            var url = $"http://127.0.0.1:{Regex.Match(server.StandardOutput.ReadLine(), @"port (\d+)").Groups[1].Value}/";
+            foreach (var name in files) File.WriteAllText(Path.Combine(served, name), $"contents of {name}");
             File.WriteAllLines(Path.Combine(served, "pkg.dir"), listed.Select(name => url + name));
-            return url + "pkg.dir";
+            pkgDir = url + "pkg.dir";
         }
+
+        // writes each step's keys once its prompt shows after the last one
+        (int ExitCode, string Output) Run(params (string Prompt, string Keys)[] steps)
+        {
+            var start = new ProcessStartInfo("script", new[] { "-qec", "dotnet aot_Installer.dll", "/dev/null" })
+            {
+                WorkingDirectory = AppContext.BaseDirectory,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.Environment["appdata"] = appdata;
+            start.Environment["AOT_PKG_DIR"] = pkgDir;
+            var output = new StringBuilder();
+            string Text() { lock (output) return output.ToString(); }
+            installer = Process.Start(start);
+            installer.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            installer.BeginOutputReadLine();
+            var seen = 0;
+            foreach (var (prompt, keys) in steps)
+            {
+                Assert.True(SpinWait.SpinUntil(() => Text().IndexOf(prompt, seen) >= 0, 60000), $"no \"{prompt}\" in:\n{Text()}");
+                seen = Text().IndexOf(prompt, seen) + prompt.Length;
+                installer.StandardInput.Write(keys);
+                installer.StandardInput.Flush();
+            }
+            Assert.True(installer.WaitForExit(60000), $"still running:\n{Text()}");
+            installer.WaitForExit();
+            return (installer.ExitCode, Text());
+        }
+
+        // through every step, typing the folder at its prompt and answering No to the path
+        (int ExitCode, string Output) Install(string folder = "") => Run(("aot Installation Wizard", "\r"), ("Enter the path to install aot", folder + "\r"),
+            ("Add aot to path?", "\x1b[B"), (">No<", "\r"), ("Installation complete.", "x"));
 
         void AssertInstalled(string folder, params string[] files)
         {
@@ -43,7 +80,7 @@ namespace aot_Installer.Tests
         public void ExitAtWelcomeMenuEndsWithoutInstalling()
         {
             // up from next wraps to exit
-            var (exitCode, output) = Installer.Run(appdata, null, ("aot Installation Wizard", "\x1b[A"), (">Exit<", "\r"));
+            var (exitCode, _) = Run(("aot Installation Wizard", "\x1b[A"), (">Exit<", "\r"));
 
             Assert.Equal(0, exitCode);
             Assert.Empty(Directory.EnumerateFileSystemEntries(appdata));
@@ -53,10 +90,9 @@ namespace aot_Installer.Tests
         public void InstallToDefaultFolderDownloadsEveryListedFile()
         {
             var files = new[] { "aot.exe", "aot.dll" };
-            var pkgDir = ServePackages(files, files);
+            Serve(files, files);
 
-            var (exitCode, output) = Installer.Run(appdata, pkgDir, ("aot Installation Wizard", "\r"), ("Enter the path to install aot", "\r"),
-                ("Add aot to path?", "\x1b[B"), (">No<", "\r"), ("Installation complete.", "x"));
+            var (exitCode, _) = Install();
 
             Assert.Equal(0, exitCode);
             AssertInstalled(Path.Combine(appdata, "aot"), files);
@@ -65,10 +101,9 @@ namespace aot_Installer.Tests
         [Fact]
         public void FailedDownloadIsReportedAndTheRestGoOn()
         {
-            var pkgDir = ServePackages(new[] { "missing.dll", "aot.exe" }, "aot.exe");
+            Serve(new[] { "missing.dll", "aot.exe" }, "aot.exe");
 
-            var (exitCode, output) = Installer.Run(appdata, pkgDir, ("aot Installation Wizard", "\r"), ("Enter the path to install aot", "\r"),
-                ("Add aot to path?", "\x1b[B"), (">No<", "\r"), ("Installation complete.", "x"));
+            var (_, output) = Install();
 
             Assert.Contains("error:", output);
             Assert.True(output.IndexOf("error:") < output.IndexOf("Installation complete."));
