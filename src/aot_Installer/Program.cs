@@ -28,6 +28,16 @@ namespace aot_Installer
                 Environment.Exit(0);
             }
 
+            Console.Clear();
+            Console.WriteLine("Enter the path to install aot (leave blank for appdata\\aot)");
+            Console.Write("> ");
+            string instalpath = Console.ReadLine();
+
+            if (!String.IsNullOrWhiteSpace(instalpath))
+            {
+                aotPath = instalpath;
+            }
+
             if (!Directory.Exists(aotPath))
             {
                 try
@@ -38,16 +48,6 @@ namespace aot_Installer
                 {
                     ErrorException(ex);
                 }
-            }
-
-            Console.Clear();
-            Console.WriteLine("Enter the path to install aot (leave blank for appdata\\aot)");
-            Console.Write("> ");
-            string instalpath = Console.ReadLine();
-
-            if (!String.IsNullOrWhiteSpace(instalpath))
-            {
-                aotPath = instalpath;
             }
 
             Console.Clear();

@@ -109,5 +109,16 @@ namespace aot_Installer.Tests
             Assert.True(output.IndexOf("error:") < output.IndexOf("Installation complete."));
             AssertInstalled(Path.Combine(appdata, "aot"), "aot.exe");
         }
+
+        [Fact]
+        public void TypedFolderIsCreatedAndInstalledTo()
+        {
+            var folder = Path.Combine(appdata, "new", "aot");
+            Serve(new[] { "aot.exe" }, "aot.exe");
+
+            Install(folder);
+
+            AssertInstalled(folder, "aot.exe");
+        }
     }
 }
