@@ -47,6 +47,7 @@ namespace aot_Installer
                 catch (Exception ex)
                 {
                     ErrorException(ex);
+                    Environment.Exit(1);
                 }
             }
 

@@ -120,5 +120,18 @@ namespace aot_Installer.Tests
 
             AssertInstalled(folder, "aot.exe");
         }
+
+        [Fact]
+        public void FolderThatCannotBeCreatedEndsTheInstall()
+        {
+            // a folder under a file can't be created
+            File.WriteAllText(Path.Combine(appdata, "taken"), "");
+
+            var (exitCode, output) = Run(("aot Installation Wizard", "\r"), ("Enter the path to install aot", Path.Combine(appdata, "taken", "aot") + "\r"));
+
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains("error:", output);
+            Assert.DoesNotContain("Add aot to path?", output);
+        }
     }
 }
